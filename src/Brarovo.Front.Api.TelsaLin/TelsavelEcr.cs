@@ -18,7 +18,7 @@ using Brarovo.Front.Api.Data.View;
 using Brarovo.Front.Api.Devices;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.TelsaLin.Driver;
-using Brarovo.Front.Api.TelsaLin.Driver.TelsavelProtocol;
+using static Brarovo.Front.Api.TelsaLin.Driver.TelsavelProtocol;
 using Brarovo.Front.Api.TelsaLin.Resources;
 using Brarovo.Front.Api.TelsaLin.Storage;
 using Brarovo.Front.Api.UI;

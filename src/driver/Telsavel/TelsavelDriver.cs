@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Brarovo.Front.Api.Exceptions;
-using Brarovo.Front.Api.TelsaLin.Driver.TelsavelProtocol;
+using static Brarovo.Front.Api.TelsaLin.Driver.TelsavelProtocol;
 using Brarovo.Front.Api.TelsaLin.Resources;
 
 namespace Brarovo.Front.Api.TelsaLin.Driver
