@@ -919,7 +919,7 @@ namespace Brarovo.Front.Api.TelsaLin {
                 int fontWidth = _font0Width;
                 var doubleHeight = false;
 
-                if (!string.IsNullOrEmpty(element.Value)) {
+                if (!string.IsNullOrEmpty(element.Value) || element.Name.LocalName == "pagecut") {
                     var elementName = element.Name.LocalName;
                     var elementAttr = element.HasAttributes ? element.Attributes().ToDictionary(a => a.Name.LocalName, a => a.Value) : new Dictionary<string, string>();
                     var elementData = element.Value;
@@ -1104,7 +1104,7 @@ namespace Brarovo.Front.Api.TelsaLin {
             var sum = 0;
             for (var i = 11; i >= 0; i--) {
                 var t = data[i] - '0';
-                if ((i & 1) == 1) // parity
+                if ((i & 1) == 0) // parity
                 {
                     sum += t;
                 } else {
