@@ -438,6 +438,7 @@ namespace Brarovo.Front.Api.TelsaLin {
                         if (prepayment.HasEInvoice) {
                             LogInfo(
                                 $"Prepaiment {prepaymentId} for order {prepayment.OrderId} was payed with E-Invoice, skipping issuing receipt.");
+                            _driver.CancelTransaction();
                             var result = BuildCashRegisterResult();
                             result.ChequeVatTotalizers = GetChequeVatTotalizers(chequeTask);
                             return result;
@@ -694,6 +695,7 @@ namespace Brarovo.Front.Api.TelsaLin {
         private void ShowRefundDateAndDocNumberDialogs(IViewManager viewManager, out string refundDate, out int? refundFiscalDocumentNumber) {
             var dialogResult = (NumberInputDialogResult)viewManager.ShowInputDialog(TelsavelResources.RefundDateTimeTitle, InputDialogTypes.Number);
             if (dialogResult == null) {
+                _driver.CancelTransaction();
                 throw new DeviceException(DeviceError.Cancelled, TelsavelResources.OperationCancelled);
             }
 
@@ -701,6 +703,7 @@ namespace Brarovo.Front.Api.TelsaLin {
 
             dialogResult = (NumberInputDialogResult)viewManager.ShowInputDialog(TelsavelResources.RefundReceiptNumberTitle, InputDialogTypes.Number);
             if (dialogResult == null) {
+                _driver.CancelTransaction();
                 throw new DeviceException(DeviceError.Cancelled, TelsavelResources.OperationCancelled);
             }
             refundFiscalDocumentNumber = (int)dialogResult.Number;

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Brarovo.Front.Api.Data.Device;
 using Brarovo.Front.Api.Data.Device.Settings;
+using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.Devices;
 using Microsoft.Win32;
 using Telsavel.EcrStandIn;
@@ -21,6 +23,7 @@ namespace Brarovo.Front.Api.TelsaLin.Tests
         protected readonly EcrStandIn Device;
         protected readonly CashRegisterSettings Settings;
         protected readonly ICashRegister Ecr;
+        protected readonly List<IPaymentTypeToFiscalRegisterPaymentTypeId> Mappings = new List<IPaymentTypeToFiscalRegisterPaymentTypeId>();
 
         protected EcrFixture()
         {
@@ -37,7 +40,16 @@ namespace Brarovo.Front.Api.TelsaLin.Tests
             Setting<DeviceStringSetting>("SerialNumber").Value = "";
             Setting<DeviceBooleanSetting>("PrintZeroPricePositions").Value = true;
             Ecr = factory.Create(DeviceId, Settings);
-            PluginContext.Operations.CashRegisters.Add(new CashRegisterInfo { Id = DeviceId });
+            PluginContext.Operations.CashRegisters.Add(new CashRegisterInfo { Id = DeviceId, PaymentTypeToFiscalRegisterPaymentTypeIds = Mappings });
+        }
+
+        /// <summary>A payment type of the host, mapped to a register of the ECR.</summary>
+        protected PaymentType PaymentType(string name, string fiscalRegisterPaymentTypeId)
+        {
+            var type = new PaymentType { Name = name };
+            PluginContext.Operations.PaymentTypes.Add(type);
+            Mappings.Add(new PaymentTypeToFiscalRegisterPaymentTypeId { PaymentType = type, FiscalRegisterPaymentTypeId = fiscalRegisterPaymentTypeId });
+            return type;
         }
 
         protected T Setting<T>(string name) where T : DeviceSetting => (T)Settings.Settings.Single(s => s.Name == name);
