@@ -25,7 +25,6 @@ namespace Brarovo.Front.Api.TelsaLin.Tests
             Assert.Same(Settings, info.Settings);
             Assert.Equal("99MEX000001", Ecr.GetCashRegisterData().SerialNumber);
 
-            Setting<Api.Data.Device.Settings.DeviceStringSetting>("SerialNumber").Value = "";
             Settings.Autorun = true;
             Ecr.Setup(Settings);
             Assert.Equal(State.Running, Ecr.GetDeviceInfo().State);
