@@ -36,12 +36,12 @@ namespace Brarovo.Front.Api.TelsaLin.Tests
             storage.InsertOrUpdate(prepayment);
             storage.InsertOrUpdate(other);
             var newOrderId = Guid.NewGuid();
-            storage.InsertOrUpdate(new PrepaymentEntity { PrepaymentId = other.PrepaymentId, OrderId = newOrderId, FiscalDocumentNumber = 10009, OperationDate = new DateTime(2026, 12, 5) });
+            storage.InsertOrUpdate(new PrepaymentEntity { PrepaymentId = other.PrepaymentId, OrderId = newOrderId, FiscalDocumentNumber = 10009, OperationDate = new DateTime(2026, 12, 5), HasEInvoice = true });
 
             var read = storage.TryGetPrepayment(prepayment.PrepaymentId);
             Assert.Equal((orderId, 10003, true), (read.OrderId, read.FiscalDocumentNumber, read.HasEInvoice));
             var readOther = storage.TryGetPrepayment(other.PrepaymentId);
-            Assert.Equal((newOrderId, 10009, false, new DateTime(2026, 12, 5)), (readOther.OrderId, readOther.FiscalDocumentNumber, readOther.HasEInvoice, readOther.OperationDate));
+            Assert.Equal((newOrderId, 10009, true, new DateTime(2026, 12, 5)), (readOther.OrderId, readOther.FiscalDocumentNumber, readOther.HasEInvoice, readOther.OperationDate));
             Assert.Null(storage.TryGetPrepayment(Guid.NewGuid()));
         }
 

@@ -9,6 +9,7 @@ namespace Brarovo.Front.Api.TelsaLin.Storage
     {
         public DataContext(SqlCeConnection fileOrServerOrConnection) : base(fileOrServerOrConnection)
         {
+            connection = fileOrServerOrConnection;
         }
 
         private static void ExecuteDatabaseOperation(System.Action action)
@@ -85,9 +86,19 @@ namespace Brarovo.Front.Api.TelsaLin.Storage
                         existed.FiscalDocumentNumber = prepayment.FiscalDocumentNumber;
                         existed.OrderId = prepayment.OrderId;
                         existed.OperationDate = prepayment.OperationDate;
+                        existed.HasEInvoice = prepayment.HasEInvoice;
                     }
                     SubmitChanges();
                 });
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
+            if (disposing)
+            {
+                connection.Dispose();
+            }
         }
 
         private static ILog Log => PluginContext.Log;
@@ -95,5 +106,7 @@ namespace Brarovo.Front.Api.TelsaLin.Storage
         private Table<OrderEntity> Orders => GetTable<OrderEntity>();
 
         private Table<PrepaymentEntity> Prepayments => GetTable<PrepaymentEntity>();
+
+        private readonly SqlCeConnection connection;
     }
 }
