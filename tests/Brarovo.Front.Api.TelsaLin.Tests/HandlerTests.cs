@@ -173,6 +173,23 @@ namespace Brarovo.Front.Api.TelsaLin.Tests
         }
 
         [Fact]
+        public void SwitchingSplitMode_TakesEInvoiceByTheNewMode()
+        {
+            Guid first = Guid.NewGuid(), second = Guid.NewGuid();
+            var order = NewOrder(new PaymentItem { Type = card, Sum = 20, GuestId = first }, new PaymentItem { Type = card, Sum = 10, GuestId = second });
+            Handle("ScreenChange", new OrderPayScreen { Order = order });
+            Update(order);
+            Press(order, new StringInputDialogResult("AB12CD34"));
+
+            Update(order, PaymentSplitMode.BySeats, eInvoiceGuest: second);
+            Assert.Equal(("Lotteria", true), (Button.Caption, Button.IsVisible));
+            Update(order, PaymentSplitMode.BySeats, first, second);
+            Assert.True(Button.IsVisible);
+            Update(order, PaymentSplitMode.None, eInvoiceGuest: second);
+            Assert.False(Button.IsVisible);
+        }
+
+        [Fact]
         public void LeavingScreen_StopsUpdatingButton_AndClosingOrDeletingOrder_ClearsItsState()
         {
             var order = NewOrder(new PaymentItem { Type = card, Sum = 20 });

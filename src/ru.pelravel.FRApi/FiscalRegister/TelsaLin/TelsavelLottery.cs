@@ -211,9 +211,9 @@ namespace Brarovo.Front.Api.TelsaLin {
 			var prevGuestId = state.SelectedGuestId;
 			var guestChanged = (state.PaymentSplitMode == PaymentSplitMode.BySeats || state.PaymentSplitMode == PaymentSplitMode.UnitedByGuests) && prevGuestId != selectedGuestId;
 			state.HasPaymentForLottery = HasPaymentForLottery(orderPayments, chequeTask, mappings, selectedGuestId);
-			state.HasEInvoice = state.PaymentSplitMode == PaymentSplitMode.BySeats || state.PaymentSplitMode == PaymentSplitMode.UnitedByGuests ? selectedGuestId.HasValue && eInvoiceByGuest?.ContainsKey(selectedGuestId.Value) == true && eInvoiceByGuest[selectedGuestId.Value] : eInvoiceByGuest != null ? eInvoiceByGuest.Any() : false;
 			if(splitMode != null)
 				state.PaymentSplitMode = splitMode.Value;
+			state.HasEInvoice = state.PaymentSplitMode == PaymentSplitMode.BySeats || state.PaymentSplitMode == PaymentSplitMode.UnitedByGuests ? selectedGuestId.HasValue && eInvoiceByGuest?.ContainsKey(selectedGuestId.Value) == true && eInvoiceByGuest[selectedGuestId.Value] : eInvoiceByGuest != null ? eInvoiceByGuest.Any() : false;
 			var multiuseGiftCardPayments = GetMultiuiseGiftCardPayments(orderPayments, mappings);
 			state.HasMultiuseGiftCardPayment = multiuseGiftCardPayments.Count > 0;
 			state.SelectedGuestId = selectedGuestId;
@@ -230,7 +230,7 @@ namespace Brarovo.Front.Api.TelsaLin {
 					if(state.PaymentSplitMode == PaymentSplitMode.None) {
 						state.LotteryCode = null;
 						vm.ShowErrorPopup(TelsavelResources.LotteryDeletedOnEInvoice);
-					} else if((state.PaymentSplitMode == PaymentSplitMode.BySeats || state.PaymentSplitMode == PaymentSplitMode.UnitedByGuests) && !guestChanged && state.LotteryCodesByGuest.Remove(selectedGuestId.Value))
+					} else if((state.PaymentSplitMode == PaymentSplitMode.BySeats || state.PaymentSplitMode == PaymentSplitMode.UnitedByGuests) && !guestChanged && selectedGuestId.HasValue && state.LotteryCodesByGuest.Remove(selectedGuestId.Value))
 						vm.ShowErrorPopup(TelsavelResources.LotteryDeletedOnEInvoice);
 				} else if(prevCombinedPayments && state.PaymentSplitMode != PaymentSplitMode.None) {
 					state.LotteryCode = null;
