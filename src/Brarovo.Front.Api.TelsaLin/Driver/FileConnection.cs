@@ -112,6 +112,11 @@ namespace Brarovo.Front.Api.TelsaLin.Driver
                         DeleteFile(ErrorFileName, true);
                         DeleteFile(CompleteFileName, true);
                         DeleteFile(OutputFileName, true);
+                        if (FileExists(ErrorFileName, true) || FileExists(CompleteFileName, true) || FileExists(OutputFileName, true))
+                        {
+                            PluginContext.Log.Error("FileConnection: previous reply files could not be deleted");
+                            throw new DeviceException(UnexpectedErrorCode, TelsavelRes.UnexpectedError);
+                        }
                         
                         WriteFileText(TransferFileName, true, packet);
 
