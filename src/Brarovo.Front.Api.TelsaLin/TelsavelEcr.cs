@@ -957,7 +957,7 @@ namespace Brarovo.Front.Api.TelsaLin {
                                 _driver.BeginNonFiscal();
                                 beginNonFiscalPrinted = true;
                             }
-                            _driver.PrintBarcode(barcodeType, long.Parse(elementData));
+                            _driver.PrintBarcode(barcodeType, elementData);
                             break;
                         case "qrcode":
                             var qrSize = elementAttr.ContainsKey("size")

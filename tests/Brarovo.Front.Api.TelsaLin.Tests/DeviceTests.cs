@@ -57,14 +57,14 @@ namespace Brarovo.Front.Api.TelsaLin.Tests
         {
             Ecr.Start();
             var markup = XElement.Parse(
-                "<doc><f0>Tavolo 5, grazie;</f0><f1>Doppia</f1><barcode>4006381333931</barcode><barcode>96385074</barcode><barcode>12345</barcode>" +
+                "<doc><f0>Tavolo 5, grazie;</f0><f1>Doppia</f1><barcode>4006381333931</barcode><barcode>0012345678905</barcode><barcode>96385074</barcode><barcode>12345</barcode>" +
                 "<pagecut/><qrcode size=\"small\" correction=\"high\">https://example.invalid/r</qrcode><qrcode>x</qrcode><logo>ignored</logo></doc>");
 
             Ecr.PrintText(new PrintTextTask { Document = new Document { Markup = markup } }, null);
 
             Assert.Equal(new[]
             {
-                "OPNF;", "PRNT,:Tavolo 5. grazie.,H0;", "PRNT,:Doppia,H1;", "BARC,T1,:4006381333931,H0;", "BARC,T2,:96385074,H0;", "BARC,T3,:12345,H0;", "CLNF;",
+                "OPNF;", "PRNT,:Tavolo 5. grazie.,H0;", "PRNT,:Doppia,H1;", "BARC,T1,:4006381333931,H0;", "BARC,T1,:0012345678905,H0;", "BARC,T2,:96385074,H0;", "BARC,T3,:12345,H0;", "CLNF;",
                 "OPNF;", "QRCO,:https://example.invalid/r,W8,E2;", "QRCO,:x,W10,E0;", "CLNF;"
             }, Device.Received);
             Assert.Contains("DOPPIA", Device.Printouts.Single());
@@ -78,6 +78,7 @@ namespace Brarovo.Front.Api.TelsaLin.Tests
             Ecr.CustomerDisplayText(new CustomerDisplayTextTask { TopLeft = "Pizza", BottomLeft = "Totale 12.50" });
             Assert.Equal((1, "Pizza", "Totale 12.50"), (Device.DrawerOpenings, Device.Display[0], Device.Display[1]));
 
+            Ecr.CustomerDisplayText(new CustomerDisplayTextTask { TopLeft = "", BottomLeft = "" });
             Ecr.CustomerDisplayIdle(TimeSpan.Zero);
             Assert.Equal(new[] { "OPEN,N1;", "DISP,N1,C2,:Pizza;", "DISP,N2,C2,:Totale 12.50;", "DISP,N1,C2,: ;", "DISP,N2,C2,: ;" }, Device.Received);
         }

@@ -590,10 +590,10 @@ namespace Brarovo.Front.Api.TelsaLin.Driver
                 get { return "BARC"; }
             }
 
-            public PrintBarcodeCommand(BarcodeType barcodeType, long code, BarcodePrintType printType)
+            public PrintBarcodeCommand(BarcodeType barcodeType, string code, BarcodePrintType printType)
             {
                 Parameters.Add(new BarcodeTypeParameter((int)barcodeType));
-                Parameters.Add(new DescriptionParameter(code.ToString(DefaultCultureInfo)));
+                Parameters.Add(new DescriptionParameter(code));
                 Parameters.Add(new BarcodePrintingStyleParameter((int)printType));
             }
         }
@@ -771,7 +771,7 @@ namespace Brarovo.Front.Api.TelsaLin.Driver
 
             public PercentModifierParameter(decimal percent)
             {
-                Value = percent.ToString("##0,00", DefaultCultureInfo);
+                Value = percent.ToString("##0.00", DefaultCultureInfo);
             }
         }
 

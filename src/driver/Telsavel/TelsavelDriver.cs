@@ -123,7 +123,7 @@ namespace Brarovo.Front.Api.TelsaLin.Driver
         /// </summary>
         /// <param name="barcodeType">Тип штрихкода.</param>
         /// <param name="barcode">Штрихкод.</param>
-        public void PrintBarcode(BarcodeType barcodeType, long barcode)
+        public void PrintBarcode(BarcodeType barcodeType, string barcode)
         {
             PluginContext.Log.Info($"TelsavelDriver: PrintBarcode barcodeType:{barcodeType}, barcode:{barcode}");
             Execute(new PrintBarcodeCommand(barcodeType, barcode, BarcodePrintType.NotPrint));
@@ -183,6 +183,11 @@ namespace Brarovo.Front.Api.TelsaLin.Driver
             }
 
             string[] strParts = text.Split(new[]{"\r", "\n"}, StringSplitOptions.RemoveEmptyEntries);
+            if (strParts.Length == 0)
+            {
+                return;
+            }
+
             Execute(new DisplayCommand(1, DisplayType.Customer, strParts[0]));
             if (strParts.Length > 1)
             {
