@@ -392,88 +392,93 @@ namespace Brarovo.Front.Api.TelsaLin {
                 }
             }
 
-            _driver.StartTransaction();
-
-            if (chequeTask.TextBeforeCheque != null) {
-                PrintTextLines(chequeTask.TextBeforeCheque, true);
-            }
-
             List<Guid> locallyCachedPrepaymentIdsToRemove = new List<Guid>();
 
-            if (chequeTask.IsRefund) {
-                //09.03.2020 - изменил структуру возврата, добавил передачу параметров в любом случае,
-                //              предварительно подтягивая данные для возврата из БД по заказу, из созданных предоплат
-                //              или из диалогов запроса их у кассира
-                string refundDate = null;
-                int? refundFiscalDocumentNumber = null;
-                if (chequeTask.IsProductRefund) {
-                    ShowRefundDateAndDocNumberDialogs(viewManager, out refundDate, out refundFiscalDocumentNumber);
-                } else if (isPrepay) {
-                    if (orderLotteryState != null &&
-                        (orderLotteryState.PaymentSplitMode == PaymentSplitMode.ByUsers ||
-                         orderLotteryState.PaymentSplitMode == PaymentSplitMode.BySeparateReceipt) &&
-                        orderLotteryState.SelectedGuestId.HasValue) {
-                        if (orderLotteryState.CustomDataByGuest.TryGetValue(orderLotteryState.SelectedGuestId.Value,
-                                out var customDataDictionary) &&
-                            customDataDictionary != null) {
+            _driver.StartTransaction();
 
-                            foreach(var prepaymentId in chequeTask.PrepaymentIds) {
-                                if(customDataDictionary.ContainsKey(prepaymentId)) {
-                                    locallyCachedPrepaymentIdsToRemove.Add(prepaymentId);
-                                } else {
-                                    LogWarn(
-                                        $"Cannot find saved custom data to return for prepayment {prepaymentId} of guest {orderLotteryState.SelectedGuestId}");
+            try {
+                if (chequeTask.TextBeforeCheque != null) {
+                    PrintTextLines(chequeTask.TextBeforeCheque, true);
+                }
+
+                if (chequeTask.IsRefund) {
+                    //09.03.2020 - изменил структуру возврата, добавил передачу параметров в любом случае,
+                    //              предварительно подтягивая данные для возврата из БД по заказу, из созданных предоплат
+                    //              или из диалогов запроса их у кассира
+                    string refundDate = null;
+                    int? refundFiscalDocumentNumber = null;
+                    if (chequeTask.IsProductRefund) {
+                        ShowRefundDateAndDocNumberDialogs(viewManager, out refundDate, out refundFiscalDocumentNumber);
+                    } else if (isPrepay) {
+                        if (orderLotteryState != null &&
+                            (orderLotteryState.PaymentSplitMode == PaymentSplitMode.ByUsers ||
+                             orderLotteryState.PaymentSplitMode == PaymentSplitMode.BySeparateReceipt) &&
+                            orderLotteryState.SelectedGuestId.HasValue) {
+                            if (orderLotteryState.CustomDataByGuest.TryGetValue(orderLotteryState.SelectedGuestId.Value,
+                                    out var customDataDictionary) &&
+                                customDataDictionary != null) {
+
+                                foreach(var prepaymentId in chequeTask.PrepaymentIds) {
+                                    if(customDataDictionary.ContainsKey(prepaymentId)) {
+                                        locallyCachedPrepaymentIdsToRemove.Add(prepaymentId);
+                                    } else {
+                                        LogWarn(
+                                            $"Cannot find saved custom data to return for prepayment {prepaymentId} of guest {orderLotteryState.SelectedGuestId}");
+                                    }
                                 }
+
+                            } else {
+                                LogWarn(
+                                    $"Cannot find saved custom data to return for guest {orderLotteryState.SelectedGuestId}");
                             }
-
-                        } else {
-                            LogWarn(
-                                $"Cannot find saved custom data to return for guest {orderLotteryState.SelectedGuestId}");
                         }
-                    }
 
-                    foreach (var prepaymentId in chequeTask.PrepaymentIds) {
-                        var prepayment = _storage.TryGetPrepayment(prepaymentId);
-                        if (prepayment == null) continue;
-                        if (prepayment.HasEInvoice) {
-                            LogInfo(
-                                $"Prepaiment {prepaymentId} for order {prepayment.OrderId} was payed with E-Invoice, skipping issuing receipt.");
-                            _driver.CancelTransaction();
-                            var result = BuildCashRegisterResult();
-                            result.ChequeVatTotalizers = GetChequeVatTotalizers(chequeTask);
-                            return result;
+                        foreach (var prepaymentId in chequeTask.PrepaymentIds) {
+                            var prepayment = _storage.TryGetPrepayment(prepaymentId);
+                            if (prepayment == null) continue;
+                            if (prepayment.HasEInvoice) {
+                                LogInfo(
+                                    $"Prepaiment {prepaymentId} for order {prepayment.OrderId} was payed with E-Invoice, skipping issuing receipt.");
+                                _driver.CancelTransaction();
+                                var result = BuildCashRegisterResult();
+                                result.ChequeVatTotalizers = GetChequeVatTotalizers(chequeTask);
+                                return result;
+                            }
+                            refundDate = prepayment.OperationDate.ToString("dMMyy");
+                            refundFiscalDocumentNumber = prepayment.FiscalDocumentNumber;
+                            break;
                         }
-                        refundDate = prepayment.OperationDate.ToString("dMMyy");
-                        refundFiscalDocumentNumber = prepayment.FiscalDocumentNumber;
-                        break;
-                    }
 
-                    if (refundDate == null) {
-                        LogWarn("Cannot find refund date for prepay.");
-                    }
+                        if (refundDate == null) {
+                            LogWarn("Cannot find refund date for prepay.");
+                        }
 
-                    if(refundFiscalDocumentNumber == null) {
-                        LogWarn("Cannot find refund fiscal document number for prepay.");
-                    }
+                        if(refundFiscalDocumentNumber == null) {
+                            LogWarn("Cannot find refund fiscal document number for prepay.");
+                        }
 
-                } else if (order != null) {
-                    refundDate = order.CloseTime?.ToString("dMMyy");
-                    refundFiscalDocumentNumber = order.FiscalChequeNumbers.FirstOrDefault();
-                } else {
-                    var orderEntity = _storage.TryGetOrderState(chequeTask.OrderId);
-                    if (orderEntity == null) {
-                        LogWarn($"Error getting order {chequeTask.OrderId} data for refund from storage, need user input for order data.");
+                    } else if (order != null) {
+                        refundDate = order.CloseTime?.ToString("dMMyy");
+                        refundFiscalDocumentNumber = order.FiscalChequeNumbers.FirstOrDefault();
                     } else {
-                        refundDate = orderEntity.OrderDate.ToString("dMMyy");
-                        refundFiscalDocumentNumber = orderEntity.FiscalDocumentNumber;
+                        var orderEntity = _storage.TryGetOrderState(chequeTask.OrderId);
+                        if (orderEntity == null) {
+                            LogWarn($"Error getting order {chequeTask.OrderId} data for refund from storage, need user input for order data.");
+                        } else {
+                            refundDate = orderEntity.OrderDate.ToString("dMMyy");
+                            refundFiscalDocumentNumber = orderEntity.FiscalDocumentNumber;
+                        }
                     }
-                }
 
-                if(string.IsNullOrEmpty(refundDate) || refundFiscalDocumentNumber == null) {
-                    ShowRefundDateAndDocNumberDialogs(viewManager, out refundDate, out refundFiscalDocumentNumber);
-                }
+                    if(string.IsNullOrEmpty(refundDate) || refundFiscalDocumentNumber == null) {
+                        ShowRefundDateAndDocNumberDialogs(viewManager, out refundDate, out refundFiscalDocumentNumber);
+                    }
 
-                _driver.OpenReturn(string.Format(TelsavelResources.ReturnOnOrdetWithNumFormat, chequeTask.OrderNumber), refundFiscalDocumentNumber.Value, refundDate, _serialNumber);
+                    _driver.OpenReturn(string.Format(TelsavelResources.ReturnOnOrdetWithNumFormat, chequeTask.OrderNumber), refundFiscalDocumentNumber.Value, refundDate, _serialNumber);
+                }
+            } catch (Exception) {
+                _driver.CancelTransaction();
+                throw;
             }
 
             int? docNumber = null;
@@ -644,7 +649,7 @@ namespace Brarovo.Front.Api.TelsaLin {
             var cashRegisterResult = BuildCashRegisterResult(docNumber, cashChequeNumber);
             cashRegisterResult.ChequeVatTotalizers = GetChequeVatTotalizers(chequeTask);
 
-            if (isPrepay) {
+            if (isPrepay && order != null) {
                 var ct = PluginContext.Operations.TryGetCashRegisterInfoById(DeviceId)?.PaymentTypeToFiscalRegisterPaymentTypeIds;
                 TelsavelLottery.PaymentScreenUpdated(
                     chequeTask.OrderId,
@@ -767,7 +772,17 @@ namespace Brarovo.Front.Api.TelsaLin {
         }
 
         public CashRegisterResult PrintText(PrintTextTask task, IUser cashier) {
-            PrintTextLines(task.Document.Markup, false);
+            try {
+                PrintTextLines(task.Document.Markup, false);
+            } catch (Exception) {
+                _driver.CancelTransaction();
+                try {
+                    _driver.Reset();
+                } catch (Exception) {
+                    LogInfo("PrintText - Failed to reset document");
+                }
+                throw;
+            }
 
             return BuildCashRegisterResult();
         }
