@@ -482,8 +482,8 @@ namespace Brarovo.Front.Api.TelsaLin {
             }
 
             int? docNumber = null;
-            int? zReportNum = null;
-            int? cashChequeNumber = null;
+            int? receiptNumber = null;
+            int? sessionNumber = null;
 
             try {
                 LogInfo("DoCheque Add Sales");
@@ -624,10 +624,10 @@ namespace Brarovo.Front.Api.TelsaLin {
                 var data = _driver.EndTransaction();
                 if (data != null && !string.IsNullOrEmpty(data.Data)) {
                     if (ResponseParser.TryParseChequeData(data.Data, out var value)) {
-                        zReportNum = value.Item1;
-                        cashChequeNumber = value.Item2;
-                        if (zReportNum != null && cashChequeNumber != null) {
-                            docNumber = (cashChequeNumber.Value) * 10000 + zReportNum;
+                        receiptNumber = value.documentNumber;
+                        sessionNumber = value.sessionNumber;
+                        if (receiptNumber != null && sessionNumber != null) {
+                            docNumber = sessionNumber.Value * 10000 + receiptNumber;
                             if (!chequeTask.IsRefund && !chequeTask.IsProductRefund) {
                                 SaveOrderDataForRefund(chequeTask, isPrepay, docNumber.Value, false);
                             }
@@ -646,18 +646,18 @@ namespace Brarovo.Front.Api.TelsaLin {
                 }
                 throw;
             }
-            var cashRegisterResult = BuildCashRegisterResult(docNumber, cashChequeNumber);
+            var cashRegisterResult = BuildCashRegisterResult(docNumber, sessionNumber);
             cashRegisterResult.ChequeVatTotalizers = GetChequeVatTotalizers(chequeTask);
 
             if (isPrepay && order != null) {
-                var ct = PluginContext.Operations.TryGetCashRegisterInfoById(DeviceId)?.PaymentTypeToFiscalRegisterPaymentTypeIds;
+                var mappings = PluginContext.Operations.TryGetCashRegisterInfoById(DeviceId)?.PaymentTypeToFiscalRegisterPaymentTypeIds;
                 TelsavelLottery.PaymentScreenUpdated(
                     chequeTask.OrderId,
                     order.Payments,
                     orderLotteryState?.PaymentSplitMode,
                     chequeTask,
                     viewManager,
-                    ct,
+                    mappings,
                     orderLotteryState?.SelectedGuestId,
                     orderLotteryState?.HasEInvoiceByGuest);
             }
@@ -668,13 +668,13 @@ namespace Brarovo.Front.Api.TelsaLin {
         private void SaveOrderDataForRefund(ChequeTask chequeTask, bool isPrepay, int fiscalSessionAndDocumentNumber, bool hasEInvoice) {
             if(isPrepay) {
 
-                foreach(var prepidentId in chequeTask.PrepaymentIds) {
+                foreach(var prepaymentId in chequeTask.PrepaymentIds) {
                     try {
                         var prepaymentEntity = new PrepaymentEntity {
                             OrderId = chequeTask.OrderId,
                             FiscalDocumentNumber = fiscalSessionAndDocumentNumber,
                             OperationDate = chequeTask.OperationTime,
-                            PrepaymentId = prepidentId,
+                            PrepaymentId = prepaymentId,
                             HasEInvoice = hasEInvoice
                         };
                         _storage.InsertOrUpdate(prepaymentEntity);

@@ -21,7 +21,7 @@ namespace Brarovo.Front.Api.TelsaLin
 
         private DeviceSettings InitDefaultDeviceSettings()
         {
-            const int DefaultSymbols32Width = 40;
+            const int DefaultSymbolsWidth = 40;
             const int MaxSymbolsWidth = 100;
             const int MinSymbolsWidth = 10;
 
@@ -30,7 +30,7 @@ namespace Brarovo.Front.Api.TelsaLin
                 FactoryCode = FactoryCode,
                 Description = Description,
                 Settings = typeof (TelsavelSettings).GetFields(BindingFlags.Static | BindingFlags.NonPublic).Select(info => (DeviceSetting) info.GetValue(null)).ToList(),
-                Font0Width = new DeviceNumberSetting { Name = nameof(CashRegisterSettings.Font0Width), Value = DefaultSymbols32Width, Label = Resources.TelsavelResources.SymbolsCountInReceiptLine, MaxValue = MaxSymbolsWidth, MinValue = MinSymbolsWidth, SettingKind = DeviceNumberSettingKind.Int32 },
+                Font0Width = new DeviceNumberSetting { Name = nameof(CashRegisterSettings.Font0Width), Value = DefaultSymbolsWidth, Label = Resources.TelsavelResources.SymbolsCountInReceiptLine, MaxValue = MaxSymbolsWidth, MinValue = MinSymbolsWidth, SettingKind = DeviceNumberSettingKind.Int32 },
                 FiscalRegisterPaymentTypes = TelsavelEcr.FiscalRegisterPaymentTypes,
                 FiscalRegisterTaxItems = TelsavelEcr.Taxes
             };

@@ -109,7 +109,7 @@ namespace Brarovo.Front.Api.TelsaLin {
 		static bool HasEInvoice(Guid orderId) {
 			return PluginContext.Operations.IsOrderHasVatInvoice(orderId);
 		}
-		static IReadOnlyCollection<IPaymentItem> GetMultiuiseGiftCardPayments(IReadOnlyCollection<IPaymentItem> payments, IReadOnlyCollection<IPaymentTypeToFiscalRegisterPaymentTypeId> mappings) {
+		static IReadOnlyCollection<IPaymentItem> GetMultiuseGiftCardPayments(IReadOnlyCollection<IPaymentItem> payments, IReadOnlyCollection<IPaymentTypeToFiscalRegisterPaymentTypeId> mappings) {
 			if(mappings == null) return new IPaymentItem[0];
 			return payments.Where(p => mappings.Any(m => m.FiscalRegisterPaymentTypeId == "CRED_T6" && m.PaymentType.Id == p.Type.Id)).ToList();
 		}
@@ -214,7 +214,7 @@ namespace Brarovo.Front.Api.TelsaLin {
 			if(splitMode != null)
 				state.PaymentSplitMode = splitMode.Value;
 			state.HasEInvoice = state.PaymentSplitMode == PaymentSplitMode.BySeats || state.PaymentSplitMode == PaymentSplitMode.UnitedByGuests ? selectedGuestId.HasValue && eInvoiceByGuest?.ContainsKey(selectedGuestId.Value) == true && eInvoiceByGuest[selectedGuestId.Value] : eInvoiceByGuest != null ? eInvoiceByGuest.Any() : false;
-			var multiuseGiftCardPayments = GetMultiuiseGiftCardPayments(orderPayments, mappings);
+			var multiuseGiftCardPayments = GetMultiuseGiftCardPayments(orderPayments, mappings);
 			state.HasMultiuseGiftCardPayment = multiuseGiftCardPayments.Count > 0;
 			state.SelectedGuestId = selectedGuestId;
 			if(eInvoiceByGuest != null)
