@@ -109,7 +109,6 @@ namespace Brarovo.Front.Api.TelsaLin {
 
         static TelsavelEcr() {
             Taxes = new List<FiscalRegisterTaxItem>();
-            Taxes.Clear();
             for(var taxId = 1; taxId <= TaxesCount; taxId++) {
                 var tax = new  FiscalRegisterTaxItem(taxId.ToString(CultureInfo.InvariantCulture), true, false, 0, string.Format(TelsavelResources.DepartmentNumberFormat, taxId));
                 Taxes.Add(tax);
@@ -1071,11 +1070,11 @@ namespace Brarovo.Front.Api.TelsaLin {
         }
 
         private static bool ValidateChecksum_Ean8(string data) {
-            if (data.Length != 8 || !int.TryParse(data[7].ToString(), out var c)) {
+            if (data.Length != 8 || !int.TryParse(data[7].ToString(), out var checkDigit)) {
                 return false;
             }
 
-            return int.Parse(data[7].ToString()) == CalculateChecksum_Ean8(data);
+            return checkDigit == CalculateChecksum_Ean8(data);
         }
 
         private static int CalculateChecksum_Ean8(string data) {
@@ -1103,11 +1102,11 @@ namespace Brarovo.Front.Api.TelsaLin {
         }
 
         private static bool ValidateChecksum_Ean13(string data) {
-            if (data.Length != 13 || !int.TryParse(data[12].ToString(), out var c)) {
+            if (data.Length != 13 || !int.TryParse(data[12].ToString(), out var checkDigit)) {
                 return false;
             }
 
-            return int.Parse(data[12].ToString()) == CalculateChecksum_Ean13(data);
+            return checkDigit == CalculateChecksum_Ean13(data);
         }
 
         private static int CalculateChecksum_Ean13(string data) {

@@ -129,7 +129,7 @@ namespace Brarovo.Front.Api.TelsaLin {
 					}
 				}
 			}
-			foreach(var payment in (selectedGuestId.HasValue ? orderPayments.Where(p => p.GuestId == selectedGuestId).ToArray() : (IReadOnlyCollection<IPaymentItem>) orderPayments)) {
+			foreach(var payment in (selectedGuestId.HasValue ? orderPayments.Where(p => p.GuestId == selectedGuestId).ToArray() : orderPayments)) {
 				if(hasOther)
 					break;
 				if(chequeTask != null && chequeTask.IsRefund && chequeTask.PrepaymentIds.Contains(payment.Id)) continue;

@@ -482,7 +482,7 @@ namespace Brarovo.Front.Api.TelsaLin.Driver
             if (!response.Success)
             {
                 PluginContext.Log.Error($"TelsavelDriver: Execute completed with error: {response.ErrorCode}, {response.ErrorMessage}");
-                throw new DeviceException((int)response.ErrorCode, response.ErrorMessage);
+                throw new DeviceException(response.ErrorCode, response.ErrorMessage);
             }
 
             return response;
@@ -529,7 +529,7 @@ namespace Brarovo.Front.Api.TelsaLin.Driver
             if (!response.Success)
             {
                 PluginContext.Log.Error($"TelsavelDriver: Execute completed with error: {response.ErrorCode}, {response.ErrorMessage}");
-                throw new DeviceException((int)response.ErrorCode, response.ErrorMessage);
+                throw new DeviceException(response.ErrorCode, response.ErrorMessage);
             }
 
             return response;
