@@ -223,10 +223,10 @@ namespace Brarovo.Front.Api.TelsaLin {
         private static string GetMealVoucherPaymentName() {
             return PluginContext.Operations.GetPaymentTypes().FirstOrDefault(p => {
                 var systemKey = PluginContext.Operations.GetPaymentSystemKey(p);
-                return systemKey == "MealVoucherPayment" ||
-                       systemKey == "QSavePayment" ||
-                       systemKey == "ArgenteaEVoucher" ||
-                       systemKey == "ArgenteaVoucher";
+                return systemKey == TelsavelFiscalPlugin.MealVoucherPaymentKeyName ||
+                       systemKey == TelsavelFiscalPlugin.QSavePaymentKeyName ||
+                       systemKey == TelsavelFiscalPlugin.ArgenteaEVoucherPaymentKeyName ||
+                       systemKey == TelsavelFiscalPlugin.ArgenteaVoucherPaymentKeyName;
             })?.Name;
         }
 
@@ -1171,10 +1171,10 @@ namespace Brarovo.Front.Api.TelsaLin {
                 ?.FiscalRegisterPaymentTypeId;
 
             return MealVoucherPaymentRegisterIds.Contains(registerId) ||
-                   paymentSystemKey == "MealVoucherPayment" ||
-                   paymentSystemKey == "QSavePayment" ||
-                   paymentSystemKey == "ArgenteaEVoucher" ||
-                   paymentSystemKey == "ArgenteaVoucher";
+                   paymentSystemKey == TelsavelFiscalPlugin.MealVoucherPaymentKeyName ||
+                   paymentSystemKey == TelsavelFiscalPlugin.QSavePaymentKeyName ||
+                   paymentSystemKey == TelsavelFiscalPlugin.ArgenteaEVoucherPaymentKeyName ||
+                   paymentSystemKey == TelsavelFiscalPlugin.ArgenteaVoucherPaymentKeyName;
         }
 
         internal static bool IsCreditPayment(IPaymentItem p, IReadOnlyList<IPaymentTypeToFiscalRegisterPaymentTypeId> mappings) {

@@ -129,7 +129,7 @@ namespace Brarovo.Front.Api.TelsaLin
 
                 var incompatiblePayments = arg.order.Payments.Where(p =>
                     {
-                        return mappings.Any(m => m.FiscalRegisterPaymentTypeId == "CRED_T6" && m.PaymentType.Id == p.Type.Id);
+                        return mappings.Any(m => m.FiscalRegisterPaymentTypeId == TelsavelEcr.MultiUseRegister && m.PaymentType.Id == p.Type.Id);
                     })
                     .ToList();
                 if (incompatiblePayments.Count > 0)

@@ -111,7 +111,7 @@ namespace Brarovo.Front.Api.TelsaLin {
 		}
 		static IReadOnlyCollection<IPaymentItem> GetMultiuseGiftCardPayments(IReadOnlyCollection<IPaymentItem> payments, IReadOnlyCollection<IPaymentTypeToFiscalRegisterPaymentTypeId> mappings) {
 			if(mappings == null) return new IPaymentItem[0];
-			return payments.Where(p => mappings.Any(m => m.FiscalRegisterPaymentTypeId == "CRED_T6" && m.PaymentType.Id == p.Type.Id)).ToList();
+			return payments.Where(p => mappings.Any(m => m.FiscalRegisterPaymentTypeId == TelsavelEcr.MultiUseRegister && m.PaymentType.Id == p.Type.Id)).ToList();
 		}
 		static bool HasPaymentForLottery(IReadOnlyCollection<IPaymentItem> orderPayments, ChequeTask chequeTask, IReadOnlyCollection<IPaymentTypeToFiscalRegisterPaymentTypeId> mappings, Guid? selectedGuestId) {
 			if(orderPayments == null) return false;
@@ -135,9 +135,9 @@ namespace Brarovo.Front.Api.TelsaLin {
 				if(chequeTask != null && chequeTask.IsRefund && chequeTask.PrepaymentIds.Contains(payment.Id)) continue;
 				var paymentKey = PluginContext.Operations.GetPaymentSystemKey(payment.Type);
 				var registerId = mappings?.FirstOrDefault(m => m.PaymentType.Id == payment.Type.Id)?.FiscalRegisterPaymentTypeId;
-				if(registerId == "CRED_T6")
+				if(registerId == TelsavelEcr.MultiUseRegister)
 					return false;
-				if(!TelsavelEcr.LotteryPaymentRegisterIds.Contains(registerId) || paymentKey == "MealVoucherPayment" || paymentKey == "QSavePayment" || paymentKey == "ArgenteaEVoucher" || paymentKey == "ArgenteaVoucher")
+				if(!TelsavelEcr.LotteryPaymentRegisterIds.Contains(registerId) || paymentKey == TelsavelFiscalPlugin.MealVoucherPaymentKeyName || paymentKey == TelsavelFiscalPlugin.QSavePaymentKeyName || paymentKey == TelsavelFiscalPlugin.ArgenteaEVoucherPaymentKeyName || paymentKey == TelsavelFiscalPlugin.ArgenteaVoucherPaymentKeyName)
 					hasOther |= payment.Sum > 0.00M;
 				else
 					lottery += payment.Sum;
